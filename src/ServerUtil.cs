@@ -1,0 +1,29 @@
+using System.Threading.Tasks;
+using EmbedIO;
+using EmbedIO.Cors;
+using EmbedIO.WebApi;
+
+namespace NorleBex {
+    class ServerUtil : System.Windows.Forms.UserControl {
+        public void start() {
+            System.ComponentModel.BackgroundWorker myWorker = new System.ComponentModel.BackgroundWorker();
+            myWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(CreateAndStartServer);
+            myWorker.RunWorkerAsync();
+        }
+
+        private void CreateAndStartServer(object sender, System.ComponentModel.DoWorkEventArgs e) {
+            WebServer server = new WebServer(PropertiesUtils.Instance().Port);
+
+            server.WithModule(new CorsModule("/", "*", "*", "*"));
+
+            server.WithModule(new WebApiModule("/", (ctx, data) => AddHeaders(ctx, data)).WithController<EISController>());
+            server.RunAsync().Wait();
+        }
+
+        private  Task AddHeaders(IHttpContext context, object data) {
+            context.Response.Headers.Add("Access-Control-Allow-Private-Network", "true");
+
+            return context.SendDataAsync(data);
+        }
+    }
+}
