@@ -313,7 +313,7 @@ namespace NorleBex
             if (authHeader == null) { authHeader = ""; }
 
             Byte[] bytes = Convert.FromBase64String(authHeader);
-            String[] auths = Encoding.UTF8.GetString(bytes).Split(":");
+            String[] auths = Encoding.UTF8.GetString(bytes).Split(':');
             if (auths.Length < 2)
             {
                 return EISResponse.ErrorResponse("Invalid Authorization");
@@ -326,7 +326,7 @@ namespace NorleBex
             PropertiesUtils.Instance().Info = info;
             return Instance().TryToLoginByPin(auths[1]);
         }
-        EISResponse TryToLoginByPin(string pin)
+        internal EISResponse TryToLoginByPin(string pin)
         {
             try
             {

@@ -99,7 +99,11 @@ namespace NorleBex {
 
         public IssuerInfo Info {
             get => info;
-            set => info = value;
+            set {
+                info = value;
+                signerType = value.Issuer;
+                dllFilePath = IssuerInfo.DllFilePath(value) ?? dllFilePath;
+            }
         }
     }
 }
