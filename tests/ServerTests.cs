@@ -1,0 +1,92 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NorleBex.Tests {
+    // The program as Program.Main joins it: the server, then Login (which makes Home) on a UI thread.
+    public class AppFixture {
+        public const string Pin = "1234"; // the PIN of the token that stubs/token.sh makes
+
+        public AppFixture() {
+            ManualResetEvent shown = new ManualResetEvent(false);
+            new ServerUtil().start();
+            Thread ui = new Thread(() => {
+                Login.Instance().Shown += (sender, e) => shown.Set();
+                Application.Run(Login.Instance());
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(shown.WaitOne(30000), "the Login window did not show");
+            Until(() => Get("http://localhost:7994/ping").StatusCode == System.Net.HttpStatusCode.OK);
+        }
+
+        public static HttpResponseMessage Get(string url) {
+            try { return new HttpClient().GetAsync(url).Result; }
+            catch (AggregateException) { return new HttpResponseMessage(System.Net.HttpStatusCode.ServiceUnavailable); }
+        }
+
+        public static T OnUi<T>(Func<T> action) {
+            return (T)Login.Instance().Invoke(action);
+        }
+
+        public static void Until(Func<bool> condition) {
+            for (int i = 0; i < 100 && !condition(); i++)
+                Thread.Sleep(100);
+            Assert.True(condition());
+        }
+    }
+
+    public class ServerTests : IClassFixture<AppFixture> {
+        [Fact]
+        public void TestAndPingAnswerWithThePrivateNetworkHeader() {
+            foreach (var (path, text) in new[] { ("test", "E_Invoice Signing Server is Running"), ("ping", "ok") }) {
+                HttpResponseMessage response = AppFixture.Get("http://localhost:7994/" + path);
+                Assert.Equal(JsonConvert.SerializeObject(text), response.Content.ReadAsStringAsync().Result);
+                Assert.Equal("true", response.Headers.GetValues("Access-Control-Allow-Private-Network").Single());
+            }
+        }
+
+        [Fact]
+        public void LoginButtonRefusesAWrongPinThenShowsHome() {
+            PropertiesUtils.Instance().TokenPin = null;
+            Form login = Login.Instance();
+            AppFixture.OnUi(() => { Home.Instance().Hide(); login.Show(); return 0; });
+
+            Assert.Equal("Token Pin is incorrect", Press(login, "9999"));
+            Assert.False(AppFixture.OnUi(() => Home.Instance().Visible));
+            Assert.False(Home.LoggedIn());
+
+            Press(login, AppFixture.Pin);
+            AppFixture.Until(() => AppFixture.OnUi(() => Home.Instance().Visible && !login.Visible));
+            Assert.True(Home.LoggedIn());
+        }
+
+        [Fact]
+        public void ShowBringsUpHomeOnceLoggedIn() {
+            PropertiesUtils.Instance().TokenPin = AppFixture.Pin;
+            AppFixture.OnUi(() => { Home.Instance().Hide(); return 0; });
+
+            Assert.Contains("Ok", AppFixture.Get("http://localhost:7994/show").Content.ReadAsStringAsync().Result);
+            AppFixture.Until(() => AppFixture.OnUi(() => Home.Instance().Visible));
+        }
+
+        // Types the PIN and presses Login; answers the error label's text.
+        private static string Press(Form login, string pin) {
+            return AppFixture.OnUi(() => {
+                login.Controls.OfType<TextBox>().Single().Text = pin;
+                login.Controls.OfType<Button>().Single().PerformClick();
+                return login.Controls.OfType<Label>().Last().Text;
+            });
+        }
+    }
+}
