@@ -339,8 +339,12 @@ namespace NorleBex
                 if (slot == null)
                     return EISResponse.ErrorResponse("No slots found");
 
-                ISession session = slot.OpenSession(SessionType.ReadWrite);
-                session.Login(CKU.CKU_USER, Encoding.UTF8.GetBytes(pin));
+                using (ISession session = slot.OpenSession(SessionType.ReadWrite))
+                {
+                    session.Login(CKU.CKU_USER, Encoding.UTF8.GetBytes(pin));
+                    session.Logout();
+                }
+                loggedIn = true;
                 PropertiesUtils.Instance().TokenPin = pin;
                 PropertiesUtils.Instance().Save();
                 return EISResponse.SuccessResponse(null);
