@@ -80,6 +80,48 @@ namespace NorleBex.Tests {
             AppFixture.Until(() => AppFixture.OnUi(() => Home.Instance().Visible));
         }
 
+        [Fact]
+        public void SignsEachDocumentForBothSignerTypesAndWithTheAcceptedPin() {
+            string body = "{\"documents\":[" + Document("1") + "," + Document("2") + "]}";
+            JArray sent = (JArray)RuleTests.Parse(body)["documents"];
+            foreach (string authorization in new[] { "MCDR:" + AppFixture.Pin, "ESEAL:" + AppFixture.Pin, null }) {
+                JArray signed = (JArray)JObject.Parse(Post(Local, authorization, body))["Result"]["documents"];
+                Assert.Equal(2, signed.Count);
+                for (int i = 0; i < signed.Count; i++) {
+                    JObject signature = (JObject)((JArray)signed[i]["signatures"]).Single();
+                    Assert.Equal("I", (string)signature["signatureType"]);
+                    byte[] text = Encoding.UTF8.GetBytes(EISUtils.Instance().Serialize((JObject)sent[i]));
+                    SignedCms cms = new SignedCms(new ContentInfo(text), true);
+                    cms.Decode(Convert.FromBase64String((string)signature["value"]));
+                    cms.CheckSignature(true);
+                }
+            }
+        }
+
+        [Fact]
+        public void SigningAnswersItsErrors() {
+            string body = "{\"documents\":[" + Document("1") + "]}";
+            PropertiesUtils.Instance().TokenPin = null;
+            Assert.Contains("Make Sure That NorleBex is logged in", Post(Local, null, body));
+            Assert.Contains("Element {documents} not found", Post(Local, "MCDR:" + AppFixture.Pin, "{\"invoice\":{}}"));
+            Assert.Contains("Token Pin is incorrect", Post(Local, "MCDR:9999", body));
+            Assert.Contains("Invalid Authorization", Post("http://127.0.0.1:7994/signDocuments", null, body));
+        }
+
+        private const string Local = "http://localhost:7994/signDocuments";
+
+        private static string Document(string id) {
+            return "{\"internalId\":\"" + id + "\",\"issuer\":{\"name\":\"Acme, \\\"Cairo\\\"\",\"address\":{\"city\":\"Giza\"}},"
+                + "\"invoiceLines\":[{\"description\":\"pen\",\"salesTotal\":10.50},{\"description\":\"ink\",\"salesTotal\":3}],\"totalAmount\":13.50}";
+        }
+
+        private static string Post(string url, string authorization, string body) {
+            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(body) };
+            if (authorization != null)
+                request.Headers.TryAddWithoutValidation("Authorization", Convert.ToBase64String(Encoding.UTF8.GetBytes(authorization)));
+            return new HttpClient().SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+        }
+
         // Types the PIN and presses Login; answers the error label's text.
         private static string Press(Form login, string pin) {
             return AppFixture.OnUi(() => {
