@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 
 namespace EmbedIO {
-    public enum HttpVerbs { Any, Delete, Get, Head, Options, Patch, Post, Put }
+    public enum HttpVerbs { Get, Post }
 
     public interface IHttpContext {
         HttpListenerRequest Request { get; }
@@ -165,7 +165,7 @@ namespace EmbedIO.WebApi {
         public async Task<bool> HandleAsync(IHttpContext context) {
             string path = context.Request.Url.AbsolutePath;
             var match = routes.FirstOrDefault(r => baseRoute + r.Route.Route == path
-                && (r.Route.Verb == HttpVerbs.Any || r.Route.Verb.ToString().ToUpperInvariant() == context.Request.HttpMethod));
+                && r.Route.Verb.ToString().ToUpperInvariant() == context.Request.HttpMethod);
             if (match.Method == null)
                 return false;
 
