@@ -152,11 +152,11 @@ namespace NorleBex
             }
             else if (property.Type == JTokenType.Integer)
             {
-                return property.Value<int>();
+                return property.Value<long>();
             }
             else if (property.Type == JTokenType.Float)
             {
-                return property.Value<float>();
+                return property.Value<decimal>();
             }
             else if (property.Type == JTokenType.Date)
             {

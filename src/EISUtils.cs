@@ -109,9 +109,10 @@ namespace NorleBex
                 {
                     return EISResponse.ErrorResponse("Certificate not found");
                 }
+                byte[] tokenCertificate = session.GetAttributeValue(certificate, new List<CKA> { CKA.CKA_VALUE })[0].GetValueAsByteArray();
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.MaxAllowed);
-                X509Certificate2Collection certList = store.Certificates;
+                X509Certificate2Collection certList = store.Certificates.Find(X509FindType.FindByThumbprint, new X509Certificate2(tokenCertificate).Thumbprint, false);
                 if (certList.Count == 0)
                     return EISResponse.ErrorResponse("no certificates found");
 
@@ -171,7 +172,7 @@ namespace NorleBex
             finally
             {
                 Home.Instance().UpdateStatus("Idle");
-                if (MCDROrESealIssuerWithSilentSign() && session != null)
+                if (session != null)
                 {
                     session.Dispose();
                 }
@@ -306,7 +307,8 @@ namespace NorleBex
         {
             string authHeader = httpContext.Request.Headers["Authorization"];
 
-            if (string.IsNullOrEmpty(authHeader) && httpContext.Request.Url.ToString().StartsWith("http://localhost")) //if request from web
+            if (string.IsNullOrEmpty(authHeader) && httpContext.Request.Url.ToString().StartsWith("http://localhost")
+                && httpContext.Request.IsLocal) //if request from web on this machine
             {
                 return EISResponse.SuccessResponse(null);
             }

@@ -8,6 +8,7 @@ namespace NorleBex {
         public void start() {
             System.ComponentModel.BackgroundWorker myWorker = new System.ComponentModel.BackgroundWorker();
             myWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(CreateAndStartServer);
+            myWorker.RunWorkerCompleted += (sender, e) => System.Windows.Forms.MessageBox.Show("The server stopped: " + e.Error?.GetBaseException().Message, "NorleBex");
             myWorker.RunWorkerAsync();
         }
 

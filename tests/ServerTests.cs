@@ -19,8 +19,8 @@ namespace NorleBex.Tests {
 
         public AppFixture() {
             ManualResetEvent shown = new ManualResetEvent(false);
-            new ServerUtil().start();
             Thread ui = new Thread(() => {
+                new ServerUtil().start();
                 Login.Instance().Shown += (sender, e) => shown.Set();
                 Application.Run(Login.Instance());
             }) { IsBackground = true };
@@ -54,6 +54,12 @@ namespace NorleBex.Tests {
                 Assert.Equal(JsonConvert.SerializeObject(text), response.Content.ReadAsStringAsync().Result);
                 Assert.Equal("true", response.Headers.GetValues("Access-Control-Allow-Private-Network").Single());
             }
+            // a second server can't take the port, and says so
+            AppFixture.OnUi(() => { new ServerUtil().start(); return 0; });
+            Form box = null;
+            AppFixture.Until(() => (box = AppFixture.OnUi(() => Application.OpenForms.Cast<Form>()
+                .FirstOrDefault(form => form.Text == "NorleBex" && form != Home.Instance()))) != null);
+            AppFixture.OnUi(() => { box.Close(); return 0; });
         }
 
         [Fact]
@@ -84,16 +90,21 @@ namespace NorleBex.Tests {
         public void SignsEachDocumentForBothSignerTypesAndWithTheAcceptedPin() {
             string body = "{\"documents\":[" + Document("1") + "," + Document("2") + "]}";
             JArray sent = (JArray)RuleTests.Parse(body)["documents"];
-            foreach (string authorization in new[] { "MCDR:" + AppFixture.Pin, "ESEAL:" + AppFixture.Pin, null }) {
-                JArray signed = (JArray)JObject.Parse(Post(Local, authorization, body))["Result"]["documents"];
+            PropertiesUtils.Instance().SilentSign = false; // ESEAL then signs without logging in
+            foreach (string authorization in new[] { "ESEAL:" + AppFixture.Pin, "MCDR:" + AppFixture.Pin, null }) {
+                JArray signed = (JArray)RuleTests.Parse(Post(Local, authorization, body))["Result"]["documents"];
+                PropertiesUtils.Instance().SilentSign = true;
                 Assert.Equal(2, signed.Count);
                 for (int i = 0; i < signed.Count; i++) {
                     JObject signature = (JObject)((JArray)signed[i]["signatures"]).Single();
                     Assert.Equal("I", (string)signature["signatureType"]);
-                    byte[] text = Encoding.UTF8.GetBytes(EISUtils.Instance().Serialize((JObject)sent[i]));
-                    SignedCms cms = new SignedCms(new ContentInfo(text), true);
+                    ((JObject)signed[i]).Remove("signatures");
+                    string text = EISUtils.Instance().Serialize((JObject)sent[i]);
+                    Assert.Equal(text, EISUtils.Instance().Serialize((JObject)signed[i])); // the answer keeps each number as sent
+                    SignedCms cms = new SignedCms(new ContentInfo(Encoding.UTF8.GetBytes(text)), true);
                     cms.Decode(Convert.FromBase64String((string)signature["value"]));
                     cms.CheckSignature(true);
+                    Assert.Equal("CN=NorleBex Test Signer", cms.SignerInfos[0].Certificate.Subject); // the token's, not the store's other one
                 }
             }
         }
@@ -112,7 +123,7 @@ namespace NorleBex.Tests {
 
         private static string Document(string id) {
             return "{\"internalId\":\"" + id + "\",\"issuer\":{\"name\":\"Acme, \\\"Cairo\\\"\",\"address\":{\"city\":\"Giza\"}},"
-                + "\"invoiceLines\":[{\"description\":\"pen\",\"salesTotal\":10.50},{\"description\":\"ink\",\"salesTotal\":3}],\"totalAmount\":13.50}";
+                + "\"invoiceLines\":[{\"description\":\"pen\",\"itemCode\":10000000001,\"salesTotal\":10.50},{\"description\":\"ink\",\"salesTotal\":3}],\"totalAmount\":13.50}";
         }
 
         private static string Post(string url, string authorization, string body) {
