@@ -94,7 +94,8 @@ namespace NorleBex
         {
             if (result.Parent == null)
             {
-                FromTokentoMap(result.First, levelMap, map); //flush the json root object and start on the children
+                foreach (JToken child in result.Children())
+                    FromTokentoMap(child, levelMap, map); //flush the json root object and start on the children
                 return;
             }
 

@@ -46,6 +46,7 @@ namespace NorleBex
         private IPkcs11Library pkcs11Library;
         private bool loggedIn = false;
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static EISUtils Instance()
         {
             if (_instance == null)
@@ -57,6 +58,7 @@ namespace NorleBex
         {
             get { return pkcs11Library; }
         }
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void UpdatePkcs11LibraryIfNeeded(string dllFilePath)
         {
             if (pkcs11Library != null)
@@ -78,6 +80,7 @@ namespace NorleBex
                 return Instance().SignWithCMS(json);
             });
         }
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private EISResponse ValidateTokendeviceAndSignWithCms(string json, bool validateOnly)
         {
             string dllFilePath = PropertiesUtils.Instance().DllFilePath;
@@ -328,6 +331,7 @@ namespace NorleBex
             PropertiesUtils.Instance().Info = info;
             return Instance().TryToLoginByPin(auths[1]);
         }
+        [MethodImpl(MethodImplOptions.Synchronized)]
         internal EISResponse TryToLoginByPin(string pin)
         {
             try

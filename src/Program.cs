@@ -6,17 +6,19 @@ using System.Windows.Forms;
 
 namespace NorleBex {
     static class Program {
+        private static Mutex mutex;
+
         /// <summary>
         /// The main entry point for the application.
         /// </summary>
         [STAThread]
         static async Task Main() {
             try {
-                new Mutex(true, "NorleBex", out var mutexOpened);
+                mutex = new Mutex(true, "NorleBex", out var mutexOpened);
                 Application.EnableVisualStyles();
                 if (!mutexOpened) {
                     HttpClient client = new HttpClient();
-                    HttpResponseMessage response = await client.GetAsync("http://localhost:7994/show");
+                    HttpResponseMessage response = await client.GetAsync($"http://localhost:{PropertiesUtils.Instance().Port}/show");
                     response.EnsureSuccessStatusCode();
                     string result = await response.Content.ReadAsStringAsync();
                     if (result.Contains("Ok"))

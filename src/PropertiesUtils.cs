@@ -34,7 +34,9 @@ namespace NorleBex {
 
             properties = new Dictionary<string, string>();
             foreach (string line in File.ReadAllLines(propertiesFilePath)) {
-                properties.Add(line.Split('=')[0], line.Split('=')[1]);
+                string[] pair = line.Split(new[] { '=' }, 2);
+                if (pair.Length == 2)
+                    properties[pair[0]] = pair[1];
             }
 
             Port = Int32.Parse(FindOrDefault("port", "7994"));
