@@ -58,7 +58,6 @@ namespace NorleBex
         {
             get { return pkcs11Library; }
         }
-        [MethodImpl(MethodImplOptions.Synchronized)]
         public void UpdatePkcs11LibraryIfNeeded(string dllFilePath)
         {
             if (pkcs11Library != null)
