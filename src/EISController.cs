@@ -11,11 +11,10 @@ using System.Windows.Forms;
 using EmbedIO;
 using EmbedIO.Routing;
 using EmbedIO.WebApi;
-using static NorleBex.Home;
 
 namespace NorleBex
 {
-    [EnableCorsAttribute("*", "*", "*")]
+    [EnableCors("*", "*", "*")]
     public class EISController : WebApiController
     {
 
@@ -69,7 +68,6 @@ namespace NorleBex
                 }
 
                 EISResponse response = await EISUtils.SignDocument(jsonContent);
-                EISUtils.Instance();
                 if (response.IsResponseError)
                 {
                     return response;
