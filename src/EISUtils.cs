@@ -3,6 +3,8 @@ using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Asn1.Ess;
+using Org.BouncyCastle.Asn1.Nist;
+using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Cms;
@@ -34,7 +36,6 @@ using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 using ContentInfo = System.Security.Cryptography.Pkcs.ContentInfo;
 using AlgorithmIdentifier = Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier;
 using System.Text;
-using static System.Net.Mime.MediaTypeNames;
 using Org.BouncyCastle.Utilities;
 using EmbedIO;
 
@@ -133,18 +134,18 @@ namespace NorleBex
 
                 if (validateOnly) return EISResponse.SuccessResponse("Success");
                 store.Close();
-                var eContenttype = new Oid("1.2.840.113549.1.7.5");
+                var eContenttype = new Oid(PkcsObjectIdentifiers.DigestedData.Id);
                 var msg = Encoding.UTF8.GetBytes(json);
                 var contentInfo = new ContentInfo(eContenttype, msg);
                 var signedCms = new SignedCms(contentInfo, true);
-                EssCertIDv2 ess = new EssCertIDv2(new AlgorithmIdentifier(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.47")), HashBytes(signingCertificate.RawData));
+                EssCertIDv2 ess = new EssCertIDv2(new AlgorithmIdentifier(PkcsObjectIdentifiers.IdAASigningCertificateV2), HashBytes(signingCertificate.RawData));
 
                 SigningCertificateV2 signingCertificateV2 = new SigningCertificateV2(new EssCertIDv2[] { ess });
                 CmsSigner cmsSigner = new CmsSigner(signingCertificate);
                
-                cmsSigner.DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1");
+                cmsSigner.DigestAlgorithm = new Oid(NistObjectIdentifiers.IdSha256.Id);
                 cmsSigner.SignedAttributes.Add(new Pkcs9SigningTime(DateTime.UtcNow));
-                cmsSigner.SignedAttributes.Add(new AsnEncodedData(new Oid("1.2.840.113549.1.9.16.2.47"), signingCertificateV2.GetEncoded()));
+                cmsSigner.SignedAttributes.Add(new AsnEncodedData(new Oid(PkcsObjectIdentifiers.IdAASigningCertificateV2.Id), signingCertificateV2.GetEncoded()));
                 if (PropertiesUtils.Instance().SignerType.Equals("MCDR 2019"))
                 {
                     signedCms.ComputeSignature(cmsSigner, false);
