@@ -7,7 +7,7 @@ namespace NorleBex {
     class ServerUtil : System.Windows.Forms.UserControl {
         public void start() {
             System.ComponentModel.BackgroundWorker myWorker = new System.ComponentModel.BackgroundWorker();
-            myWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(CreateAndStartServer);
+            myWorker.DoWork += CreateAndStartServer;
             myWorker.RunWorkerCompleted += (sender, e) => System.Windows.Forms.MessageBox.Show("The server stopped: " + e.Error?.GetBaseException().Message, "NorleBex");
             myWorker.RunWorkerAsync();
         }
@@ -17,7 +17,7 @@ namespace NorleBex {
 
             server.WithModule(new CorsModule("/", "*", "*", "*"));
 
-            server.WithModule(new WebApiModule("/", (ctx, data) => AddHeaders(ctx, data)).WithController<EISController>());
+            server.WithModule(new WebApiModule("/", AddHeaders).WithController<EISController>());
             server.RunAsync().Wait();
         }
 
