@@ -36,7 +36,7 @@ namespace NorleBex
         }
 
         [Route(HttpVerbs.Get, "/show")]
-        public string SHOW()
+        public string Show()
         {
             if (Home.LoggedIn())
             {
