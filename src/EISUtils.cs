@@ -121,17 +121,6 @@ namespace NorleBex
 
                 X509Certificate2 signingCertificate = certList[0];
 
-
-                for (var i = 0; i < certList.Count; i++)
-                {
-                    var cert = certList[i];
-                    if (cert.HasPrivateKey && cert.Subject.Contains(","))
-                    {
-                        signingCertificate = cert;
-                    }
-                }
-
-
                 if (validateOnly) return EISResponse.SuccessResponse("Success");
                 store.Close();
                 var eContenttype = new Oid(PkcsObjectIdentifiers.DigestedData.Id);
